@@ -68,6 +68,12 @@ public class MainFormTests : IDisposable
 		return Answering(form => button, action);
 	}
 
+	// Converts icw to the .adp and .wav beside it, as the program names them, answering each box.
+	static List<string> Convert(string icw, DialogResult button)
+	{
+		return Answering(button, () => MainForm.convertIcw2Wav(icw, Path.ChangeExtension(icw, "adp"), Path.ChangeExtension(icw, "wav")));
+	}
+
 	[Fact]
 	public void CommandLineConvertsTheFileAndDeletesTheAdp()
 	{
@@ -83,7 +89,7 @@ public class MainFormTests : IDisposable
 	{
 		foreach (var quality in new[] { new { Code = "00", Rate = 8000, SamplesPerByte = 4 }, new { Code = "01", Rate = 8000, SamplesPerByte = 2 }, new { Code = "02", Rate = 16000, SamplesPerByte = 2 } }) {
 			string icw = Icw(quality.Code, 3);
-			Answering(DialogResult.OK, () => MainForm.convertIcw2Wav(icw, Path.ChangeExtension(icw, "adp"), Path.ChangeExtension(icw, "wav")));
+			Convert(icw, DialogResult.OK);
 			Assert.Equal(new[] { quality.Rate, quality.SamplesPerByte * 3 * 510 }, Wav(Path.ChangeExtension(icw, "wav")));
 		}
 	}
@@ -130,9 +136,8 @@ public class MainFormTests : IDisposable
 	{
 		string icw = Icw("01");
 		foreach (string existing in new[] { "adp", "wav" }) {
-			string adp = Path.ChangeExtension(icw, "adp"), wav = Path.ChangeExtension(icw, "wav");
 			File.WriteAllText(Path.ChangeExtension(icw, existing), "old");
-			var captions = Answering(DialogResult.No, () => MainForm.convertIcw2Wav(icw, adp, wav));
+			var captions = Convert(icw, DialogResult.No);
 			Assert.Equal(new[] { "File Already Exists" }, captions);
 			Assert.Equal(2, Directory.GetFiles(dir).Length);
 			Assert.Equal("old", File.ReadAllText(Path.ChangeExtension(icw, existing)));
@@ -144,7 +149,7 @@ public class MainFormTests : IDisposable
 	public void BadHeaderOrQualityIsReported()
 	{
 		foreach (var bad in new[] { new { Icw = Icw("01", 2, "269900020000"), Caption = "Header Error" }, new { Icw = Icw("07"), Caption = "Quality Error" } }) {
-			var captions = Answering(DialogResult.OK, () => MainForm.convertIcw2Wav(bad.Icw, Path.ChangeExtension(bad.Icw, "adp"), Path.ChangeExtension(bad.Icw, "wav")));
+			var captions = Convert(bad.Icw, DialogResult.OK);
 			Assert.Equal(new[] { bad.Caption }, captions);
 			Assert.False(File.Exists(Path.ChangeExtension(bad.Icw, "wav")));
 		}
