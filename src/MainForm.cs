@@ -14,7 +14,7 @@ namespace ExampleWindows
 		/// Binds to the decorated C++ export. Both paths are passed as ANSI strings with cdecl.
 		/// </summary>
 		[DllImport("OkiAudio.dll", EntryPoint="?OkiDecode@@YAXPAD0@Z", CharSet=CharSet.Ansi,CallingConvention=CallingConvention.Cdecl)]
-		public static extern string OkiAdpcm_dec(string inStr, string outStr);
+		public static extern void OkiAdpcm_dec(string inStr, string outStr);
 
 		public static void convertIcw2Wav(string inFile, string adpFile, string wavFile) {
 			// Declining here returns before any file is opened or written.
@@ -98,9 +98,9 @@ namespace ExampleWindows
 					//At the start of each group of 32 lines, data starts at position 14.
 					//All other lines have data from position 10.
 					if(((i-2) % 32) == 1) {
-						line = line.Substring(14);
+						line = line.Substring(Math.Min(14, line.Length));
 					} else {
-						line = line.Substring(10);
+						line = line.Substring(Math.Min(10, line.Length));
 					}
 					int bytesDiscarded;
 					binreader.Write(GetBytes(line, out bytesDiscarded));

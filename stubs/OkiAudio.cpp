@@ -15,11 +15,10 @@ static void put(std::FILE* f, unsigned long value, int bytes) {
 		std::fputc((value >> (8 * i)) & 0xFF, f);
 }
 
-// Returns a null char*: the caller declares a string return, so nothing is marshalled or freed.
-extern "C" char* OkiDecode(char* adpPath, char* wavPath) {
+extern "C" void OkiDecode(char* adpPath, char* wavPath) {
 	std::FILE* in = std::fopen(adpPath, "rb");
 	if (!in)
-		return nullptr;
+		return;
 	unsigned char header[16] = {0};
 	std::fread(header, 1, 16, in);
 	int bits = header[7];
@@ -47,7 +46,7 @@ extern "C" char* OkiDecode(char* adpPath, char* wavPath) {
 	std::fclose(in);
 	std::FILE* out = std::fopen(wavPath, "wb");
 	if (!out)
-		return nullptr;
+		return;
 	unsigned long dataSize = samples.size() * 2;
 	std::fputs("RIFF", out);
 	put(out, 36 + dataSize, 4);
@@ -64,5 +63,4 @@ extern "C" char* OkiDecode(char* adpPath, char* wavPath) {
 	for (short s : samples)
 		put(out, (unsigned short)s, 2);
 	std::fclose(out);
-	return nullptr;
 }
