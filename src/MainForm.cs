@@ -34,7 +34,7 @@ namespace ExampleWindows
 			String MessageStr = "";
 			TextReader textReader = new StreamReader(inFile);		
 			FileStream fs = File.Create(adpFile);		
-			BinaryWriter binreader = new BinaryWriter(fs);
+			BinaryWriter binaryWriter = new BinaryWriter(fs);
 			int i = 1;
 			while(textReader.Peek() != -1) {
 				string line = textReader.ReadLine();
@@ -43,7 +43,7 @@ namespace ExampleWindows
 					//Start of file. Get header information and write fixed format data to file.
 					if(!line.StartsWith("269900010000")) {
 						textReader.Close();
-						binreader.Close();
+						binaryWriter.Close();
 						fs.Close();
 						MessageBox.Show("Invalid header found in file: "+inFile+"", "Header Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 						return;
@@ -59,13 +59,13 @@ namespace ExampleWindows
 					// Needs a header line of at least 18 characters, or Substring throws here or
 					// at the quality field.
 					string totLen = line.Substring(8,8);
-					uint val2Add = Convert.ToUInt32(totLen,16);
+					uint dataLength = Convert.ToUInt32(totLen,16);
 					// Multiplies the header's 8-hex-digit count by 510, so "00000002" gives 1020,
 					// written as "0000000003FC". In the default unchecked context, a product above
 					// uint.MaxValue wraps.
-					val2Add *= 510u;
+					dataLength *= 510u;
 					//Convert back to hex, zero padded to 12 chars.
-					string reverHex = val2Add.ToString(("X12"));
+					string dataLengthHex = dataLength.ToString(("X12"));
 					string qualityChar = line.Substring(16,2);
 					if(qualityChar.Equals("00")) {//low quality
 						MessageStr = "Low Quality File. 2bit 8000Hz.";
@@ -82,15 +82,15 @@ namespace ExampleWindows
 					} else {
 						MessageBox.Show("Error: Unknown quality - "+qualityChar, "Quality Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 						textReader.Close();
-						binreader.Close();
+						binaryWriter.Close();
 						fs.Close();
 						return;
 					}
 					// Hex header of 8+8+4+12 digits, which GetBytes packs into 16 bytes ahead of
 					// the data.
-					string newLine = "41756469"+firstMiddle+lastMiddle+reverHex;
+					string headerHex = "41756469"+firstMiddle+lastMiddle+dataLengthHex;
 					int bytesDiscarded;
-					binreader.Write(GetBytes(newLine, out bytesDiscarded));
+					binaryWriter.Write(GetBytes(headerHex, out bytesDiscarded));
 				} else if(i == 2) {
 					//skip line - for reading only
 				} else {
@@ -103,12 +103,12 @@ namespace ExampleWindows
 						line = line.Substring(Math.Min(10, line.Length));
 					}
 					int bytesDiscarded;
-					binreader.Write(GetBytes(line, out bytesDiscarded));
+					binaryWriter.Write(GetBytes(line, out bytesDiscarded));
 				}
 				i++;
 			} 
 			textReader.Close();
-			binreader.Close();
+			binaryWriter.Close();
 			fs.Close();
 
 			//Convert resulting file.
