@@ -65,7 +65,7 @@ namespace ExampleWindows
 					// uint.MaxValue wraps.
 					dataLength *= 510u;
 					//Convert back to hex, zero padded to 12 chars.
-					string dataLengthHex = dataLength.ToString(("X12"));
+					string dataLengthHex = dataLength.ToString("X12");
 					string qualityChar = line.Substring(16,2);
 					if(qualityChar.Equals("00")) {//low quality
 						MessageStr = "Low Quality File. 2bit 8000Hz.";
@@ -186,8 +186,7 @@ namespace ExampleWindows
 			if (hex.Length > 2 || hex.Length <= 0) 
 				throw new ArgumentException("hex must be 1 or 2 characters in length"); 
 
-			byte newByte = byte.Parse(hex, System.Globalization.NumberStyles.HexNumber);		
-			return newByte; 
+			return byte.Parse(hex, System.Globalization.NumberStyles.HexNumber);
 		} 
 		
 		Button button1;
